@@ -214,7 +214,7 @@ namespace UnityEngine
 
         public string text
         {
-            get { return bytes == null ? null : Encoding.UTF8.GetString(bytes); }
+            get { return Encoding.UTF8.GetString(bytes); }
         }
 
         /// <summary>
