@@ -193,7 +193,7 @@ namespace UnityEngine
     /// An HTTP GET, started at once. UNITY_WWW_HOST, when set (e.g. http://127.0.0.1:8765), replaces
     /// the URL's scheme, host and port, so that the request is served from this machine.
     /// </summary>
-    public class WWW
+    public class WWW : IDisposable
     {
         private static readonly HttpClient s_Client = new HttpClient();
         private readonly Task m_Request;
@@ -221,6 +221,14 @@ namespace UnityEngine
         /// Null on success, else the failure's message.
         /// </summary>
         public string error { get; private set; }
+
+        /// <summary>
+        /// Lets go of the response.
+        /// </summary>
+        public void Dispose()
+        {
+            bytes = null;
+        }
 
         private async Task Get(string url)
         {

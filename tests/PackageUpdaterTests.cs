@@ -68,7 +68,7 @@ public class PackageUpdaterTests
     [Fact]
     public void UpdateNowImportsTheDownloadedPackage()
     {
-        string package = Path.Combine(Path.Combine(m_Project.Root, "Documents", "Library"),
+        string package = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "Unity", "Asset Store-5.x", "Some Publisher", "ScriptingIntegration", "Test Package.unitypackage");
         m_Project.Serve(200, "1.0.1");
         var output = m_Project.Console("0\n");

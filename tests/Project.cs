@@ -31,8 +31,8 @@ public sealed class Project : IDisposable
         Directory.SetCurrentDirectory(Root);
         Directory.CreateDirectory(Path.GetDirectoryName(TemplatePath));
         File.Copy(Path.Combine(AppContext.BaseDirectory, "IAPGeneratedCredentials.cs.template"), TemplatePath);
-        // .NET's Personal folder, where the code looks for a downloaded package, is Documents in the home folder.
-        Directory.CreateDirectory("Documents");
+        // .NET's ApplicationData folder, where the code looks for a downloaded package, is .config in the home folder.
+        Directory.CreateDirectory(".config");
         Environment.SetEnvironmentVariable("HOME", Root);
 
         var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -115,7 +115,7 @@ namespace UnityEditor.Purchasing {
 
             private static void Update()
             {
-                for (var i = 0; i >= 0; i--)
+                for (var i = jobs.Count - 1; i >= 0; i--)
                 {
                     var job = jobs[i];
                     if (job.Completed())
@@ -194,6 +194,7 @@ namespace UnityEditor.Purchasing {
                         // Returns without OnComplete; the download continuation calls it after
                         // import or timeout.
                         case 0: // Update Now
+                            www.Dispose();
                             DownloadAndImportAssetPackage(GetAssetPackagePath());
                             return;
                         // Index 1, "Remind Me Later", falls through to OnComplete, so the next
@@ -211,6 +212,7 @@ namespace UnityEditor.Purchasing {
                     }
                     else DisplayUpToDateDialog();
                 }
+                www.Dispose();
                 OnComplete();
             });
         }
@@ -297,9 +299,9 @@ namespace UnityEditor.Purchasing {
             List<string> pathInfo = new List<string>();
             if (Application.platform == RuntimePlatform.OSXEditor)
             {
-                pathInfo.Add(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+                pathInfo.Add(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Library");
             }
-            else pathInfo.Add(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Library");
+            else pathInfo.Add(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
 
             if (MajorVersion(Application.unityVersion) >= 5)
             {
