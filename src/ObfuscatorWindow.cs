@@ -83,31 +83,31 @@ internal class ObfuscatorWindow : EditorWindow {
       // populated set to false.
       Debug.LogWarning("Invalid Apple Root Certificate. Generating incomplete credentials file. " + ex);
     }
-    BuildObfuscatedClass("Apple", appleTangleKey, appleTangleOrder, appleTangleData, (!(appleTangleData.Length == 0)));
+    BuildObfuscatedClass("Apple", appleTangleKey, appleTangleOrder, appleTangleData, appleTangleData.Length != 0);
 
     int googleTangleKey = 0;
     int[] googleTangleOrder = new int[0];
     byte[] googleTangleData = new byte[0];
     try {
-      byte[] googlePlayStorePublicKey = Convert.FromBase64String((m_GooglePlayPublicKey));
+      byte[] googlePlayStorePublicKey = Convert.FromBase64String(m_GooglePlayPublicKey);
       googleTangleOrder = new int[googlePlayStorePublicKey.Length / 20 + 1];
       googleTangleData = Obfuscator.Obfuscate(googlePlayStorePublicKey, googleTangleOrder, out googleTangleKey);
     } catch (Exception ex) {
       Debug.LogWarning("Invalid Google Play Public Key. Generating incomplete credentials file. " + ex);
     }
-    BuildObfuscatedClass("GooglePlay", googleTangleKey, googleTangleOrder, googleTangleData, (!(googleTangleData.Length == 0)));
+    BuildObfuscatedClass("GooglePlay", googleTangleKey, googleTangleOrder, googleTangleData, googleTangleData.Length != 0);
 
     int unityChannelTangleKey = 0;
     int[] unityChannelTangleOrder = new int[0];
     byte[] unityChannelTangleData = new byte[0];
     try {
-      byte[] purchasingTokenKey = Convert.FromBase64String((m_UnityChannelPublicKey));
+      byte[] purchasingTokenKey = Convert.FromBase64String(m_UnityChannelPublicKey);
       unityChannelTangleOrder = new int[purchasingTokenKey.Length / 20 + 1];
       unityChannelTangleData = Obfuscator.Obfuscate(purchasingTokenKey, unityChannelTangleOrder, out unityChannelTangleKey);
     } catch (Exception ex) {
       Debug.LogWarning("Invalid UnityChannel Public Key. Generating incomplete credentials file. " + ex);
     }
-    BuildObfuscatedClass("UnityChannel", unityChannelTangleKey, unityChannelTangleOrder, unityChannelTangleData, (!(unityChannelTangleData.Length == 0)));
+    BuildObfuscatedClass("UnityChannel", unityChannelTangleKey, unityChannelTangleOrder, unityChannelTangleData, unityChannelTangleData.Length != 0);
 
     // Runs once after all three files are written so Unity imports them together.
     AssetDatabase.Refresh();
