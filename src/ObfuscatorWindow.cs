@@ -116,9 +116,9 @@ internal class ObfuscatorWindow : EditorWindow {
   private void BuildObfuscatedClass(String classnamePrefix, int key, int[] order, byte[] data, bool populated) {
     // Replace the placeholders
     var replacements = new Dictionary<string, string> {
-      {"{NAME}", classnamePrefix + ""},
+      {"{NAME}", classnamePrefix},
       {"{KEY}", key + ""},
-      {"{ORDER}", string.Format("{0}", String.Join(",", Array.ConvertAll(order, x => x.ToString())))},
+      {"{ORDER}", String.Join(",", Array.ConvertAll(order, x => x.ToString()))},
       {"{DATA}", Convert.ToBase64String(data)},
       {"{POPULATED}", populated.ToString().ToLowerInvariant()}
     };
